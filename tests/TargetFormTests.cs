@@ -12,11 +12,18 @@ namespace MemoryTarget.Tests
     {
         private static readonly string AddressFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MemoryTarget_addresses.txt");
 
-        private static TargetForm Open()
+        private static void WithForm(Action<TargetForm> test)
         {
             var form = new TargetForm();
             form.Show();
-            return form;
+            try
+            {
+                test(form);
+            }
+            finally
+            {
+                form.Close();
+            }
         }
 
         private static Label LabelStarting(Form form, string start)
@@ -48,8 +55,7 @@ namespace MemoryTarget.Tests
         [Fact]
         public void StartShowsAddressesValuesButtonsAndTypeBox()
         {
-            var form = Open();
-            try
+            WithForm(delegate(TargetForm form)
             {
                 var info = LabelStarting(form, "Process: MemoryTarget.exe").Text;
                 foreach (var address in Addresses().Values)
@@ -59,18 +65,13 @@ namespace MemoryTarget.Tests
                 Assert.Equal("Health 1000 / 1000     Mana 75.5     Gold 50", LabelStarting(form, "Health ").Text);
                 Assert.Equal(new[] { "Health -100", "Health +100", "Mana -10", "Gold +1" }, form.Controls.OfType<Button>().Select(b => b.Text));
                 Assert.IsType<TextBox>(form.Controls["typeBox"]);
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
         public void AddressesHoldTheValuesAndFollowClicks()
         {
-            var form = Open();
-            try
+            WithForm(delegate(TargetForm form)
             {
                 var addresses = Addresses();
                 Assert.Equal(1000, Marshal.ReadInt32(addresses["Health"]));
@@ -85,18 +86,13 @@ namespace MemoryTarget.Tests
                 Assert.Equal(65.5f, Mana(addresses));
                 Assert.Equal(51, Marshal.ReadInt32(addresses["Gold"]));
                 Assert.Equal("Health 900 / 1000     Mana 65.5     Gold 51", LabelStarting(form, "Health ").Text);
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
         public void ButtonsChangeValuesWithinTheirBounds()
         {
-            var form = Open();
-            try
+            WithForm(delegate(TargetForm form)
             {
                 var addresses = Addresses();
                 var health = addresses["Health"];
@@ -115,11 +111,7 @@ namespace MemoryTarget.Tests
                 Click(form, "Mana -10", 8);
                 Assert.Equal(0f, Mana(addresses));
                 Assert.Equal("Health 1000 / 1000     Mana 0     Gold 50", LabelStarting(form, "Health ").Text);
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -129,16 +121,11 @@ namespace MemoryTarget.Tests
             Directory.CreateDirectory(AddressFile);
             try
             {
-                var form = Open();
-                try
+                WithForm(delegate(TargetForm form)
                 {
                     Click(form, "Gold +1");
                     Assert.Equal("Health 1000 / 1000     Mana 75.5     Gold 51", LabelStarting(form, "Health ").Text);
-                }
-                finally
-                {
-                    form.Close();
-                }
+                });
             }
             finally
             {
