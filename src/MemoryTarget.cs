@@ -60,14 +60,14 @@ namespace MemoryTarget
             Controls.Add(new Label { Left = 12, Top = 248, Width = 120, Text = "Type-test box:" });
             Controls.Add(new TextBox { Left = 132, Top = 245, Width = 352, Name = "typeBox" });
             Height = 380;
-            Refresh2();
+            RefreshDisplay();
             FormClosed += delegate { Marshal.FreeHGlobal(stats); Marshal.FreeHGlobal(player); Marshal.FreeHGlobal(root); };
         }
 
         private void AddButton(string text, int left, Action action)
         {
             var button = new Button { Text = text, Left = left, Top = 200, Width = 112, Height = 34 };
-            button.Click += delegate { action(); Refresh2(); };
+            button.Click += delegate { action(); RefreshDisplay(); };
             Controls.Add(button);
         }
 
@@ -76,7 +76,7 @@ namespace MemoryTarget
         /// </summary>
         private static string Hex(IntPtr p, int off) { return "0x" + (p.ToInt64() + off).ToString("X"); }
 
-        private void Refresh2()
+        private void RefreshDisplay()
         {
             info.Text = "Process: MemoryTarget.exe  (" + (IntPtr.Size * 8) + "-bit)\n"
                 + "Health:      address " + Hex(stats, 0) + "  (Int32)\n"
